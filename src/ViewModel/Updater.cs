@@ -413,8 +413,8 @@ namespace ThunderboltUpdaterHost.ViewModel
                     // properties update on the UI thread.
                     Progress<uint> progress = new Progress<uint>((cur) =>
                     {
-                        Progress = cur;
                         Elapsed = timer.Elapsed;
+                        Progress = cur;
                     });
 
                     // The index was validated when it was set; the image used below belongs to
@@ -429,8 +429,8 @@ namespace ThunderboltUpdaterHost.ViewModel
                     catch (Exception e)
                     {
                         Busy = false;
-                        Progress = 0;
                         Elapsed = TimeSpan.Zero;
+                        Progress = 0;
                         Status = Resources.FwUpdateFaile;
                         OnStatusChanged(e.Message, MessageBoxImage.Error);
                         
