@@ -403,10 +403,10 @@ namespace ThunderboltUpdaterHost.ViewModel
                 return new AsyncDelegateCommand(async (_) =>
                 {
                     Busy = true;
-                    Progress = double.NaN;
                     // Reset before the first report so the time labels stay hidden until progress
                     // arrives.
                     Elapsed = TimeSpan.Zero;
+                    Progress = double.NaN;
                     Status = Resources.FwUpdateTimeApproximation;
                     Stopwatch timer = new Stopwatch();
                     // Progress<T> posts callbacks to the UI context captured here, so the bound
